@@ -169,7 +169,7 @@ public sealed class ControlloAggiornamenti
             return null;
 
         var flusso = await risposta.Content.ReadAsStreamAsync(tempo.Token).ConfigureAwait(false);
-        await using (flusso)
+        using (flusso)
         using (var memoria = new MemoryStream())
         {
             var buffer = new byte[8192];
@@ -218,8 +218,8 @@ public sealed class ControlloAggiornamenti
             Download = new AvanzamentoDownload(m.VersioneLetta, 0L, m.Dimensione, TimeSpan.Zero);
             _avanzamento?.Report(Download);
 
-            await using (var origine = await risposta.Content.ReadAsStreamAsync(tempo.Token).ConfigureAwait(false))
-            await using (FileStream destinazione = new(temporaneo, FileMode.Create, FileAccess.Write, FileShare.None))
+            using (var origine = await risposta.Content.ReadAsStreamAsync(tempo.Token).ConfigureAwait(false))
+            using (FileStream destinazione = new(temporaneo, FileMode.Create, FileAccess.Write, FileShare.None))
             {
                 var buffer = new byte[81920];
                 int n;

@@ -1,5 +1,13 @@
 namespace DorlaTec.Core
 {
+    /// <summary>Esito di un controllo degli aggiornamenti.</summary>
+    public enum TipoEsitoControllo
+    {
+        NessunAggiornamento,
+        Errore,
+        Pronto,
+    }
+
     /// <summary>
     /// Pacchetto is set only by Pronto; the other two factories leave it null.
     /// </summary>

@@ -13,6 +13,16 @@ public record Tasto(
     double Larghezza = 1.0,
     TipoTasto Tipo = TipoTasto.Carattere);
 
+/// <summary>Cosa fa un tasto: scrive un carattere oppure comanda la tastiera.</summary>
+public enum TipoTasto
+{
+    Carattere,
+    Cancella,
+    Maiuscole,
+    Simboli,
+    Spazio
+}
+
 public static class LayoutTastiera
 {
     /// <summary>
