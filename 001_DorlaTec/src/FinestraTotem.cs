@@ -624,14 +624,14 @@ internal sealed class FinestraTotem : Form
         if (esito is null) return;
         switch (esito.Tipo)
         {
-            case TipoEsitoControllo.Aggiornato:
+            case TipoEsitoControllo.NessunAggiornamento:
                 MessageBox.Show(this,
                     $"DorlaTec è aggiornato (versione {Sistema.Versione}).",
                     "DorlaTec", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 break;
             // The guard requires a package. A downloaded result without one falls to default and
             // is shown as a failure.
-            case TipoEsitoControllo.NuovoScaricato when esito.Pacchetto is { } pacchetto:
+            case TipoEsitoControllo.Pronto when esito.Pacchetto is { } pacchetto:
                 if (MessageBox.Show(this,
                         $"È pronta la versione {pacchetto.Versione.ToString(3)} di DorlaTec.\n\nInstallarla ora? Il Totem si chiude e si riapre da solo in circa un minuto.\nAltrimenti si installerà al prossimo avvio del Totem.",
                         "DorlaTec", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes
