@@ -15,12 +15,18 @@ internal static class Program
         Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
         Application.ThreadException += (_, e) => Registro.Errore("eccezione non gestita", e.Exception);
 
-        if (InstallaAggiornamentoInAttesa()) return;
+        var finestra = Avvia();
+        if (finestra is not null) Application.Run(finestra);
+    }
+
+    /// <summary>La finestra del Totem da aprire, o null se il programma deve finire subito.</summary>
+    internal static FinestraTotem? Avvia()
+    {
+        if (InstallaAggiornamentoInAttesa()) return null;
 
         var archivio = new ArchivioImpostazioni(Percorsi.FileImpostazioni);
         var impostazioni = archivio.Carica() ?? PrimoAvvio(archivio);
-        if (impostazioni is null) return;
-        Application.Run(new FinestraTotem(archivio, impostazioni));
+        return impostazioni is null ? null : new FinestraTotem(archivio, impostazioni);
     }
 
     /// <summary>Un Setup verificato in attesa si installa, finché i tentativi lo consentono: true se è partito e il
