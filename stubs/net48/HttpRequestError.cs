@@ -1,6 +1,7 @@
 // Sostituto per net48 (il programma sotto Mono): HttpRequestException.HttpRequestError esiste da .NET 8.
 // Qui lo si ricava dall'eccezione interna che il client HTTP di net48 allega. Compilato solo nella build net48.
 using System.Net;
+using System.Net.Sockets;
 
 namespace DorlaTec.Core;
 
@@ -17,12 +18,14 @@ internal static class EstensioniHttpRequestException
 {
     extension(HttpRequestException e)
     {
-        public HttpRequestError HttpRequestError => (e.InnerException as WebException)?.Status switch
+        public HttpRequestError HttpRequestError => e.InnerException switch
         {
-            WebExceptionStatus.NameResolutionFailure => HttpRequestError.NameResolutionError,
-            WebExceptionStatus.ConnectFailure => HttpRequestError.ConnectionError,
-            WebExceptionStatus.SecureChannelFailure or WebExceptionStatus.TrustFailure
-                => HttpRequestError.SecureConnectionError,
+            WebException { Status: WebExceptionStatus.NameResolutionFailure }
+                or SocketException { SocketErrorCode: SocketError.HostNotFound or SocketError.TryAgain or SocketError.NoData }
+                => HttpRequestError.NameResolutionError,
+            WebException { Status: WebExceptionStatus.ConnectFailure } or SocketException => HttpRequestError.ConnectionError,
+            WebException { Status: WebExceptionStatus.SecureChannelFailure or WebExceptionStatus.TrustFailure }
+                or System.Security.Authentication.AuthenticationException => HttpRequestError.SecureConnectionError,
             _ => HttpRequestError.Unknown,
         };
     }
