@@ -78,7 +78,7 @@ internal sealed class GestoreAggiornamenti : IDisposable
     /// </summary>
     public Task<EsitoControllo> ControllaAsync(string motivo, CancellationToken annulla)
     {
-        _inCorso ??= EseguiAsync(motivo);
+        if (_inCorso is not { IsCompleted: false }) _inCorso = EseguiAsync(motivo);
         return _inCorso.WaitAsync(annulla);
     }
 
@@ -101,7 +101,6 @@ internal sealed class GestoreAggiornamenti : IDisposable
         }
         finally
         {
-            _inCorso = null;
             _controllo = null;
         }
     }
