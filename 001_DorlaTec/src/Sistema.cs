@@ -97,8 +97,15 @@ internal static class Sistema
     /// <summary>La tastiera a schermo di Windows.</summary>
     public static void ApriTastieraWindows()
     {
-        try { Process.Start("osk.exe")?.Dispose(); }
-        catch (Win32Exception e) { Registro.Errore("tastiera di Windows", e); }
+        try
+        {
+            Process.Start("osk.exe")?.Dispose();
+            Registro.Scrivi("Tastiera di Windows aperta");
+        }
+        catch (Win32Exception e)
+        {
+            Registro.Errore("tastiera di Windows", e);
+        }
     }
 
     /// <summary>Avvia un'altra copia del programma: true se è partita.</summary>

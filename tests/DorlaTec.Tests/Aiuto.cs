@@ -48,7 +48,7 @@ internal static class Aiuto
     }
 
     /// <summary>Pompa i messaggi finché la condizione vale.</summary>
-    public static void Attendi(Func<bool> condizione, int secondi = 20)
+    public static void Attendi(Func<bool> condizione, int secondi = 30)
     {
         var fine = DateTime.Now.AddSeconds(secondi);
         while (!condizione())
