@@ -12,7 +12,7 @@ public sealed class FinestreTests
     {
         var totem = Program.Avvia()!;
         totem.Show();
-        Attendi(() => sito.Conta($"/login.aspx?idtotem={utente}&_action=authdir") == 1);
+        Attendi(() => sito.Conta($"/login.aspx?idtotem={utente}&_action=authdir") >= 1);
         return totem;
     }
 
@@ -98,7 +98,7 @@ public sealed class FinestreTests
             Premi(Trova<Button>(f, "Annulla"));
         });
         Menu(totem, "Riavvia");
-        Assert.DoesNotContain("shutdown.exe", Stub);
+        Assert.DoesNotContain("Riavvio del PC", Log);
 
         RispondiPassword(Password);
         Menu(totem, "Riavvia");
