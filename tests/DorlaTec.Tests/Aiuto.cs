@@ -22,6 +22,7 @@ internal static class Aiuto
         // Prima che Percorsi legga la cartella dei dati locali; i programmi sostituti scrivono in RegistroStub.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Radice);
         Environment.SetEnvironmentVariable("STUBS_REGISTRO", RegistroStub);
+        Sito.Nuovo();
     }
 
     /// <summary>Una cartella dati vuota per ogni test.</summary>
@@ -136,37 +137,63 @@ internal static class Aiuto
     }
 }
 
-/// <summary>Un sito di prova su 127.0.0.1: registra le richieste e risponde con la funzione data.</summary>
-internal sealed class Sito : IDisposable
+/// <summary>
+/// Il sito di prova su 127.0.0.1: registra le richieste, risponde con una pagina o rimanda altrove. Uno solo, aperto
+/// prima di ogni altro socket e mai chiuso: sotto Mono, dopo una connessione rifiutata, a volte un socket aperto subito
+/// dopo si ritrova chiuso, e il sito di un test rifiutava le connessioni.
+/// </summary>
+internal sealed class Sito
 {
-    private readonly HttpListener _ascolto = new();
-    public readonly List<string> Richieste = new();
-    public string Indirizzo { get; } = $"http://127.0.0.1:{Aiuto.PortaLibera()}";
+    private static readonly Sito Unico = new();
+    private readonly TcpListener _ascolto = new(IPAddress.Loopback, 0);
+    private readonly List<string> _richieste = new();
+    private Func<string, string?>? _rimanda;
 
-    public Sito(Func<HttpListenerRequest, HttpListenerResponse, bool>? risposta = null)
+    public string Indirizzo { get; }
+
+    /// <summary>Il sito, senza richieste; <paramref name="rimanda"/> dà dal percorso chiesto l'indirizzo a cui
+    /// rimandare, null per la pagina.</summary>
+    public static Sito Nuovo(Func<string, string?>? rimanda = null)
     {
-        _ascolto.Prefixes.Add(Indirizzo + "/");
+        lock (Unico._richieste)
+        {
+            Unico._richieste.Clear();
+            Unico._rimanda = rimanda;
+        }
+        return Unico;
+    }
+
+    private Sito()
+    {
         _ascolto.Start();
+        Indirizzo = $"http://127.0.0.1:{((IPEndPoint)_ascolto.LocalEndpoint).Port}";
         Task.Run(async () =>
         {
-            while (_ascolto.IsListening)
+            while (true)
             {
-                var c = await _ascolto.GetContextAsync();
-                lock (Richieste) Richieste.Add(c.Request.Url.PathAndQuery);
-                if (risposta?.Invoke(c.Request, c.Response) != true)
+                using var cliente = await _ascolto.AcceptTcpClientAsync();
+                using var flusso = cliente.GetStream();
+                var lettore = new StreamReader(flusso);
+                var percorso = (await lettore.ReadLineAsync())!.Split(' ')[1];
+                while (!string.IsNullOrEmpty(await lettore.ReadLineAsync())) { }
+                string? altrove;
+                lock (_richieste)
                 {
-                    var corpo = System.Text.Encoding.UTF8.GetBytes("<html><title>Prova</title><body>Pagina " + c.Request.Url.AbsolutePath + "</body></html>");
-                    c.Response.OutputStream.Write(corpo, 0, corpo.Length);
+                    _richieste.Add(percorso);
+                    altrove = _rimanda?.Invoke(percorso);
                 }
-                c.Response.Close();
+                var corpo = "<html><title>Prova</title><body>Pagina " + percorso + "</body></html>";
+                var risposta = altrove is not null
+                    ? $"HTTP/1.1 302 Found\r\nLocation: {altrove}\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"
+                    : $"HTTP/1.1 200 OK\r\nContent-Type: text/html\r\nContent-Length: {corpo.Length}\r\nConnection: close\r\n\r\n{corpo}";
+                var dati = System.Text.Encoding.ASCII.GetBytes(risposta);
+                await flusso.WriteAsync(dati, 0, dati.Length);
             }
         });
     }
 
     public int Conta(string parte)
     {
-        lock (Richieste) return Richieste.Count(r => r.Contains(parte));
+        lock (_richieste) return _richieste.Count(r => r.Contains(parte));
     }
-
-    public void Dispose() => _ascolto.Close();
 }

@@ -19,7 +19,7 @@ public sealed class FinestreTests
     [Fact]
     public void AvvioConImpostazioniApreATuttoSchermoLAccessoAutomatico()
     {
-        using var sito = new Sito();
+        var sito = Sito.Nuovo();
         ScriviImpostazioni(sito.Indirizzo);
         using var totem = Apri(sito);
         Assert.Equal((FormBorderStyle.None, Screen.PrimaryScreen.Bounds), (totem.FormBorderStyle, totem.Bounds));
@@ -61,12 +61,7 @@ public sealed class FinestreTests
     public void PaginaDiLoginRiportaAllAccessoAutomatico()
     {
         var rimandati = 0;
-        using var sito = new Sito((richiesta, risposta) =>
-        {
-            if (richiesta.QueryString["_action"] != "authdir" || rimandati++ > 0) return false;
-            risposta.Redirect(richiesta.Url.GetLeftPart(UriPartial.Authority) + "/login.aspx");
-            return true;
-        });
+        var sito = Sito.Nuovo(percorso => percorso.Contains("_action=authdir") && rimandati++ == 0 ? "/login.aspx" : null);
         ScriviImpostazioni(sito.Indirizzo);
         using var totem = Apri(sito);
         Attendi(() => sito.Conta("_action=authdir") == 2);
@@ -77,7 +72,7 @@ public sealed class FinestreTests
     [Fact]
     public void RendererChiusoRicaricaLaPagina()
     {
-        using var sito = new Sito();
+        var sito = Sito.Nuovo();
         ScriviImpostazioni(sito.Indirizzo);
         using var totem = Apri(sito);
         Process.Start("pkill", $"-P {Process.GetCurrentProcess().Id} -f msedgewebview2-renderer")!.WaitForExit();
@@ -88,7 +83,7 @@ public sealed class FinestreTests
     [Fact]
     public void RiavviaESoloDopoLaPasswordEAssistenzaParte()
     {
-        using var sito = new Sito();
+        var sito = Sito.Nuovo();
         ScriviImpostazioni(sito.Indirizzo);
         using var totem = Apri(sito);
         QuandoAppare<FinestraPassword>(f =>
@@ -111,7 +106,7 @@ public sealed class FinestreTests
     [Fact]
     public void ImpostazioniDalMenuSalvateConCopiaERicaricaIlSito()
     {
-        using var sito = new Sito();
+        var sito = Sito.Nuovo();
         ScriviImpostazioni(sito.Indirizzo, "vecchio");
         using var totem = Apri(sito, "vecchio");
         RispondiPassword(Password);
