@@ -12,7 +12,16 @@ public sealed class FinestreTests
     {
         var totem = Program.Avvia()!;
         totem.Show();
-        Attendi(() => sito.Conta($"/login.aspx?idtotem={utente}&_action=authdir") >= 1);
+        try
+        {
+            Attendi(() => sito.Conta($"/login.aspx?idtotem={utente}&_action=authdir") >= 1);
+        }
+        catch
+        {
+            // Chiude anche i processi del browser.
+            totem.Dispose();
+            throw;
+        }
         return totem;
     }
 
