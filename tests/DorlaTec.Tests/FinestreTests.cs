@@ -8,8 +8,10 @@ public sealed class FinestreTests
 {
     public FinestreTests() => Azzera();
 
+    /// <summary>Il Totem avviato come da Program su impostazioni che nominano il sito, con la prima pagina chiesta.</summary>
     private static FinestraTotem Apri(Sito sito, string utente = "totem7")
     {
+        ScriviImpostazioni(sito.Indirizzo, utente);
         var totem = Program.Avvia()!;
         totem.Show();
         try
@@ -29,7 +31,6 @@ public sealed class FinestreTests
     public void AvvioConImpostazioniApreATuttoSchermoLAccessoAutomatico()
     {
         var sito = Sito.Nuovo();
-        ScriviImpostazioni(sito.Indirizzo);
         using var totem = Apri(sito);
         Assert.Equal((FormBorderStyle.None, Screen.PrimaryScreen.Bounds), (totem.FormBorderStyle, totem.Bounds));
         Assert.Contains("Ritorno all'inizio (avvio)", Log);
@@ -71,7 +72,6 @@ public sealed class FinestreTests
     {
         var rimandati = 0;
         var sito = Sito.Nuovo(percorso => percorso.Contains("_action=authdir") && rimandati++ == 0 ? "/login.aspx" : null);
-        ScriviImpostazioni(sito.Indirizzo);
         using var totem = Apri(sito);
         Attendi(() => sito.Conta("_action=authdir") == 2);
         Assert.Equal(1, sito.Conta("/login.aspx") - sito.Conta("_action=authdir"));
@@ -82,7 +82,6 @@ public sealed class FinestreTests
     public void RendererChiusoRicaricaLaPagina()
     {
         var sito = Sito.Nuovo();
-        ScriviImpostazioni(sito.Indirizzo);
         using var totem = Apri(sito);
         Process.Start("pkill", $"-P {Process.GetCurrentProcess().Id} -f msedgewebview2-renderer")!.WaitForExit();
         Attendi(() => sito.Conta("_action=authdir") == 2);
@@ -93,7 +92,6 @@ public sealed class FinestreTests
     public void RiavviaESoloDopoLaPasswordEAssistenzaParte()
     {
         var sito = Sito.Nuovo();
-        ScriviImpostazioni(sito.Indirizzo);
         using var totem = Apri(sito);
         QuandoAppare<FinestraPassword>(f =>
         {
@@ -116,7 +114,6 @@ public sealed class FinestreTests
     public void ImpostazioniDalMenuSalvateConCopiaERicaricaIlSito()
     {
         var sito = Sito.Nuovo();
-        ScriviImpostazioni(sito.Indirizzo, "vecchio");
         using var totem = Apri(sito, "vecchio");
         RispondiPassword(Password);
         QuandoAppare<FinestraImpostazioni>(f =>
