@@ -48,8 +48,9 @@ internal sealed class FinestraMenu : FinestraDialogo
         };
         info.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         info.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-        // This smaller font is used only for the PC information table.
+        // This smaller font is used only for the PC information table, and is released with the window.
         var caratteristiche = new System.Drawing.Font("Segoe UI", 10);
+        Disposed += (_, _) => caratteristiche.Dispose();
         foreach (var (etichetta, valore) in Sistema.InformazioniPC())
         {
             info.Controls.Add(new Label { Text = etichetta, Font = caratteristiche, AutoSize = true,

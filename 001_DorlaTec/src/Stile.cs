@@ -5,6 +5,7 @@ internal static class Stile
 {
     public static readonly Font Titolo = new("Segoe UI", 20, FontStyle.Bold);
     public static readonly Font Testo = new("Segoe UI", 14);
+    private static readonly Font TestoNovita = new(Testo, FontStyle.Bold);
 
     public static readonly Color Sfondo = Color.White;
     public static readonly Color Errore = Color.Firebrick;
@@ -33,7 +34,7 @@ internal static class Stile
     public static Button PulsanteNovita(string testo)
     {
         var b = GrandePulsante(testo, Novita);
-        b.Font = new Font(Testo, FontStyle.Bold);
+        b.Font = TestoNovita;
         return b;
     }
 
