@@ -85,7 +85,7 @@ internal sealed class FinestraTotem : Form
         _web = new WebView2 { Dock = DockStyle.Fill };
         _pulsanteMenu = new Button();
         _avviso = new Label();
-        // Checked every 15 s, the same span passed to the return policy below.
+        // Checked every 15 s; the limit itself, Impostazioni.MinutiRitorno, is in minutes.
         _controlloInattivita = new System.Windows.Forms.Timer { Interval = 15_000 };
         _nuovoTentativo = new System.Windows.Forms.Timer();
         _recuperoLogin = new System.Windows.Forms.Timer();
@@ -514,7 +514,7 @@ internal sealed class FinestraTotem : Form
             Registro.Scrivi("Browser chiuso e riapertura fallita: serve un riavvio del PC");
     }
 
-    /// <summary>Dopo 15 secondi senza tocchi la pagina torna all'inizio,
+    /// <summary>Dopo 15 minuti senza tocchi la pagina torna all'inizio,
     /// ma mai mentre un dialogo è aperto e mai con un avviso sullo
     /// schermo.</summary>
     private void ControllaInattivita(object? sender, EventArgs e)
@@ -523,7 +523,7 @@ internal sealed class FinestraTotem : Form
         // must not navigate over it.
         if (_dialogoAperto || _avviso.Visible || _browserGuasto) return;
         if (PoliticaRitorno.DeveTornareAllInizio(
-            Sistema.TempoSenzaTocchi(), Sistema.Adesso - _ultimoRitorno, 15))
+            Sistema.TempoSenzaTocchi(), Sistema.Adesso - _ultimoRitorno, Impostazioni.MinutiRitorno))
             TornaAllInizio("inattività");
     }
 
