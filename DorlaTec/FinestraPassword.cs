@@ -40,22 +40,22 @@ internal sealed class FinestraPassword : FinestraDialogo
         impilato.Controls.Add(_messaggio);
         var tastiera = new TastieraItaliana { Destinazione = _campo, Margin = new Padding(0, 6, 0, 6), Anchor = AnchorStyles.None };
         impilato.Controls.Add(tastiera);
-        var conferma = new FlowLayoutPanel
+        var pulsanti = new FlowLayoutPanel
         {
             AutoSize = true, Margin = new Padding(0, 10, 0, 0), Anchor = AnchorStyles.None,
         };
-        var confermaPulsante = Stile.GrandePulsante("Conferma");
-        confermaPulsante.Width = 260;
-        confermaPulsante.Click += (_, _) => Verifica();
+        var conferma = Stile.GrandePulsante("Conferma");
+        conferma.Width = 260;
+        conferma.Click += (_, _) => Verifica();
         var annulla = Stile.PulsanteSecondario("Annulla");
         annulla.Width = 260;
         annulla.Click += (_, _) => { DialogResult = DialogResult.Cancel; Close(); };
-        conferma.Controls.AddRange(new Control[] { confermaPulsante, annulla });
-        impilato.Controls.Add(conferma);
+        pulsanti.Controls.AddRange(new Control[] { conferma, annulla });
+        impilato.Controls.Add(pulsanti);
         // After the Windows keyboard link is used, focus goes back to the field that will receive
         // its typing.
         impilato.Controls.Add(Stile.LinkTastieraWindows(() => _campo.Focus()));
-        AcceptButton = confermaPulsante;
+        AcceptButton = conferma;
         CancelButton = annulla;
         Controls.Add(impilato);
         AutoSize = true;
