@@ -40,7 +40,7 @@ namespace DorlaTec.Core
         public TimeSpan? Rimanente
             => BytePerSecondo > 0
                 ? TimeSpan.FromSeconds(Math.Max(0, Totale - Ricevuti) / BytePerSecondo)
-                : (TimeSpan?)null;
+                : null;
 
         /// <summary>Formatta un decimale con una cifra dopo la virgola.</summary>
         public static string Decimale(double valore)

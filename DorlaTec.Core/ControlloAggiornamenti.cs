@@ -168,8 +168,7 @@ public sealed class ControlloAggiornamenti
         if (risposta.Content.Headers.ContentLength is { } lungo && lungo > limite)
             return null;
 
-        var flusso = await risposta.Content.ReadAsStreamAsync(tempo.Token).ConfigureAwait(false);
-        using (flusso)
+        using (var flusso = await risposta.Content.ReadAsStreamAsync(tempo.Token).ConfigureAwait(false))
         using (var memoria = new MemoryStream())
         {
             var buffer = new byte[8192];
