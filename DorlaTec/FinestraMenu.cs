@@ -63,8 +63,8 @@ internal sealed class FinestraMenu : FinestraDialogo
         impilato.Controls.Add(info);
 
         var tastiera = Stile.LinkTastieraWindows(null);
-        // The link closes the menu and reports TastieraWindows like any other choice. Opening the
-        // keyboard is left to the caller.
+        // The link opens the keyboard itself (Stile.LinkTastieraWindows), then closes the menu and
+        // reports TastieraWindows like any other choice.
         tastiera.LinkClicked += (_, _) => { Scelta = AzioneMenu.TastieraWindows; DialogResult = DialogResult.OK; Close(); };
         impilato.Controls.Add(tastiera);
 
